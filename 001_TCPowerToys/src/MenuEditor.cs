@@ -6,7 +6,7 @@ using System.Linq;
 using System.Windows.Forms;
 
 namespace TCPowerToys {
-  sealed class MenuEditor : TableLayoutPanel {
+  sealed partial class MenuEditor : TableLayoutPanel {
     readonly ListView list = new ThemedListView {
       View = View.Details, CheckBoxes = true, FullRowSelect = true, MultiSelect = false,
       HideSelection = false, HeaderStyle = ColumnHeaderStyle.Nonclickable, Dock = DockStyle.Fill,

@@ -1,0 +1,16 @@
+using System.IO;
+using System.Windows.Forms;
+
+namespace TCPowerToys {
+	/// <summary>
+	/// A command that this program adds to Total Commander: the user command Name (Total Commander's
+	/// user commands start with em_) runs the tool Exe from this program's folder.
+	/// </summary>
+	internal sealed record TcCommand(string Label, string Exe, string Name)
+	{
+		public static readonly TcCommand DriveMenu = new("Drive Menu", "DriveMenu.exe", "em_TCPowerToys_DriveMenu");
+		public static readonly TcCommand Configuration = new("PowerToys settings", "TCPowerToys.exe", "em_TCPowerToys_Settings");
+
+		public string ExePath => Path.Combine(Application.StartupPath, Exe);
+	}
+}
