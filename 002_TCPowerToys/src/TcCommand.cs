@@ -1,5 +1,5 @@
+using System;
 using System.IO;
-using System.Windows.Forms;
 
 namespace TCPowerToys {
 	/// <summary>
@@ -11,6 +11,10 @@ namespace TCPowerToys {
 		public static readonly TcCommand DriveMenu = new("Drive Menu", "DriveMenu.exe", "em_TCPowerToys_DriveMenu");
 		public static readonly TcCommand Configuration = new("PowerToys settings", "TCPowerToys.exe", "em_TCPowerToys_Settings");
 
-		public string ExePath => Path.Combine(Application.StartupPath, Exe);
+		/// <summary>
+		/// The program's own folder, as Settings has it: Application.StartupPath in the program, and the
+		/// folder of the loaded program where a host such as a test runner starts it.
+		/// </summary>
+		public string ExePath => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Exe);
 	}
 }
