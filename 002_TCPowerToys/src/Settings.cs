@@ -67,7 +67,7 @@ Network Neighborhood=\\\
 		public List<MenuEntry> Menu { get; set; } = DefaultEntries();
 		public DriveBar DriveBar { get; set; } = DriveBar.Compact;
 
-		private static string ExeFolder => AppDomain.CurrentDomain.BaseDirectory;
+		public static string ExeFolder => AppDomain.CurrentDomain.BaseDirectory;
 		private static string RoamingFolder => Path.Combine(
 			Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TC PowerToys");
 		// Settings live next to the exe; if that folder is read-only (Program Files), in roaming AppData.

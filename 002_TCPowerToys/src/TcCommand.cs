@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 
 namespace TCPowerToys {
@@ -12,9 +11,9 @@ namespace TCPowerToys {
 		public static readonly TcCommand Configuration = new("PowerToys settings", "TCPowerToys.exe", "em_TCPowerToys_Settings");
 
 		/// <summary>
-		/// The program's own folder, as Settings has it: Application.StartupPath in the program, and the
+		/// The exe's folder, as Settings has it: Application.StartupPath in the program, and the
 		/// folder of the loaded program where a host such as a test runner starts it.
 		/// </summary>
-		public string ExePath => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Exe);
+		public string ExePath => Path.Combine(Settings.ExeFolder, Exe);
 	}
 }
