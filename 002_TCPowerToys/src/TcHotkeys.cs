@@ -28,7 +28,7 @@ namespace TCPowerToys {
 
 		public static string Format(Keys key)
 		{
-			string text = Name(key & Keys.KeyCode);
+			string text = Settings.FormatItemKey(key & Keys.KeyCode);
 			if ((key & Keys.Shift) != 0) text = "Shift+" + text;
 			if ((key & Keys.Alt) != 0) text = "Alt+" + text;
 			if ((key & Keys.Control) != 0) text = "Ctrl+" + text;
@@ -74,12 +74,10 @@ namespace TCPowerToys {
 			lines.InsertRange(end, added);
 		}
 
-		private static string Name(Keys code) => code is >= Keys.D0 and <= Keys.D9 ? ((char)code).ToString() : code.ToString();
-
 		private static string IniText(Keys key)
 		{
 			string modifiers = ((key & Keys.Control) != 0 ? "C" : "") + ((key & Keys.Alt) != 0 ? "A" : "") + ((key & Keys.Shift) != 0 ? "S" : "");
-			return (modifiers.Length > 0 ? modifiers + "+" : "") + Name(key & Keys.KeyCode);
+			return (modifiers.Length > 0 ? modifiers + "+" : "") + Settings.FormatItemKey(key & Keys.KeyCode);
 		}
 
 		/// <summary>Modifiers in any order and case; Keys.None when the text isn't a hotkey.</summary>
