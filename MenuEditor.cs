@@ -238,7 +238,7 @@ namespace TCPowerToys {
       // Cleared before the combo box is hidden, so Leave or DropDownClosed raised by hiding it
       // find no edit and return.
       keyItem = null;
-      if (commit) SetKey(item, keyBox.SelectedIndex > 0 ? Settings.ItemKeys[keyBox.SelectedIndex - 1] : 0);
+      if (commit) SetKey(item, keyBox.SelectedIndex > 0 ? Settings.ItemKeys[keyBox.SelectedIndex - 1] : Keys.None);
       // Focus goes back to the list only if the combo box had it, so a click elsewhere that ended
       // the edit keeps its focus.
       bool hadFocus = keyBox.Focused;
@@ -248,7 +248,7 @@ namespace TCPowerToys {
 
     void SetKey(ListViewItem item, Keys key) {
       if (item.Tag is not MenuEntry entry || key == entry.Key) return;
-      if (key != 0) {  // shortcut keys are unique: the previous holder is cleared
+      if (key != Keys.None) {  // shortcut keys are unique: the previous holder is cleared
         foreach (ListViewItem other in list.Items) {
           if (other != item && other.Tag is MenuEntry otherEntry && otherEntry.Key == key)
             Describe(other, otherEntry with { Key = Keys.None });

@@ -32,12 +32,12 @@ Version=2
 ; Drives and plugins that aren't listed appear after the last listed drive or plugin.
 ";
 		/// <summary>
-		/// A-Z and 0-9 take their character codes as Keys values, and 112 is Keys.F1, so this holds
-		/// 48 keys in menu order: letters, digits, then F1 to F12.
+		/// A-Z and 0-9 take their character codes as Keys values, so this holds 48 keys in menu order:
+		/// letters, digits, then F1 to F12.
 		/// </summary>
 		public static readonly Keys[] ItemKeys = Enumerable.Range(0, 26).Select(i => (Keys)('A' + i))
 			.Concat(Enumerable.Range(0, 10).Select(i => (Keys)('0' + i)))
-			.Concat(Enumerable.Range(0, 12).Select(i => (Keys)(112 + i))).ToArray();
+			.Concat(Enumerable.Range(0, 12).Select(i => Keys.F1 + i)).ToArray();
 
 		private const string DefaultMenu =
 @"%Drives%
