@@ -21,7 +21,7 @@ namespace TCPowerToys {
         Application.Run(new MainForm());
       } finally {
         // Disposed only after Run returns, which also keeps the mutex alive for the whole session.
-        single?.Dispose();
+        single.Dispose();
       }
     }
 

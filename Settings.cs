@@ -249,10 +249,10 @@ Network Neighborhood=\\\
 			// A listed drive, even a disabled one, is not added again; this is how a drive is
 			// hidden.
 			var driveItems = drives.Where(d => !listedDrives.Any(e => e.Letter.Equals(d, StringComparison.OrdinalIgnoreCase)))
-				.Select(d => (MenuEntry)new DriveEntry(d.ToUpperInvariant())).ToList();
+				.Select(d => new DriveEntry(d.ToUpperInvariant())).ToList();
 			var listedPlugins = menu.OfType<PluginEntry>();
 			var pluginItems = plugins.Where(p => !listedPlugins.Any(e => e.Name.Equals(p, StringComparison.OrdinalIgnoreCase)))
-				.Select(p => (MenuEntry)new PluginEntry(p)).ToList();
+				.Select(p => new PluginEntry(p)).ToList();
 
 			// The drives marker decides where the extra drives go, otherwise the last drive entry (likewise with plugins).
 			int driveSlot = Slot(menu, e => e is DrivesEntry, e => e is DriveEntry, 0);

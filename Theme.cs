@@ -125,9 +125,8 @@ namespace TCPowerToys {
 
 			void Set()
 			{
-				var handle = control.Handle;
 				NativeMethods.SetWindowTheme(
-					handle,
+					control.Handle,
 					Dark ? "DarkMode_" + name :
 						name switch { "CFD" => null, "ItemsView" => "Explorer", _ => name },
 					null);
