@@ -128,7 +128,7 @@ namespace TCPowerToys {
     /// </summary>
     void Describe(ListViewItem item, MenuEntry entry) {
       item.Tag = entry;
-      nint wind = TotalCommander.MainWindows().FirstOrDefault();
+      nint window = TotalCommander.MainWindows().FirstOrDefault();
       string name, type;
       Image icon;
       bool exists = true;
@@ -143,12 +143,12 @@ namespace TCPowerToys {
         exists = plugins.Contains(p.Name, StringComparer.OrdinalIgnoreCase);
         name = p.Name;
         type = exists ? $"File system plugin  (\\\\\\{p.Name}\\)" : "Plugin not installed";
-        icon = MenuItems.PluginIcon(wind, wincmdIni(), p.Name);
+        icon = MenuItems.PluginIcon(window, wincmdIni(), p.Name);
         break;
       case PathEntry f:
         name = f.Name;
         type = f.Path;
-        icon = MenuItems.PathIcon(wind, wincmdIni(), f.ExpandedPath);
+        icon = MenuItems.PathIcon(window, wincmdIni(), f.ExpandedPath);
         break;
       default:
         name = new string('─', 12);
