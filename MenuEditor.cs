@@ -20,9 +20,9 @@ namespace TCPowerToys {
     bool keyCellClicked;
     Dictionary<string, DriveInfo> drives = new(StringComparer.OrdinalIgnoreCase);
     List<string> plugins = new();
-    readonly System.Func<string> wincmdIni;
+    readonly Func<string> wincmdIni;
 
-    public MenuEditor(System.Func<string> wincmdIni) {
+    public MenuEditor(Func<string> wincmdIni) {
       this.wincmdIni = wincmdIni;
       Dock = DockStyle.Fill;
       ColumnCount = 2;
@@ -33,7 +33,7 @@ namespace TCPowerToys {
       RowStyles.Add(new RowStyle(SizeType.AutoSize));
 
       // Scales the 16-pixel icon with DPI, e.g. 144 DPI gives 24 pixels.
-      int iconSize = (int)System.Math.Round(16 * DeviceDpi / 96f);
+      int iconSize = (int)Math.Round(16 * DeviceDpi / 96f);
       images.ImageSize = new(iconSize, iconSize);
       list.SmallImageList = images;
       list.Columns.Add("Item");
@@ -62,7 +62,7 @@ namespace TCPowerToys {
       keyBox.SelectionChangeCommitted += (_, _) => EndKeyEdit(commit: true);
       // Deferred so that a commit raised while the drop-down closes runs first. Whichever call
       // ends the edit clears keyItem, so the later call returns at once.
-      keyBox.DropDownClosed += (_, _) => BeginInvoke(new System.Action(() => EndKeyEdit(commit: false)));
+      keyBox.DropDownClosed += (_, _) => BeginInvoke(new Action(() => EndKeyEdit(commit: false)));
       keyBox.Leave += (_, _) => EndKeyEdit(commit: false);
       list.Controls.Add(keyBox);
       list.MouseDown += OnListMouseDown;
@@ -210,7 +210,7 @@ namespace TCPowerToys {
                       hit.Item.SubItems.IndexOf(hit.SubItem) == 1;
       // Deferred so the list finishes its own mouse-down handling before the combo box takes focus
       // and drops down.
-      if (keyCellClicked && e.Button == MouseButtons.Left) BeginInvoke(new System.Action(() => BeginKeyEdit(hit.Item)));
+      if (keyCellClicked && e.Button == MouseButtons.Left) BeginInvoke(new Action(() => BeginKeyEdit(hit.Item)));
     }
 
     void BeginKeyEdit(ListViewItem item) {
@@ -221,11 +221,11 @@ namespace TCPowerToys {
       item.EnsureVisible();
       var bounds = item.SubItems[1].Bounds;
       // At least 80 logical pixels wide, even when the Key column is narrower.
-      keyBox.Width = System.Math.Max(bounds.Width, LogicalToDeviceUnits(80));
+      keyBox.Width = Math.Max(bounds.Width, LogicalToDeviceUnits(80));
       keyBox.Location = new(bounds.Left, bounds.Top + (bounds.Height - keyBox.Height) / 2);
       // Index 0 is "(none)", so entries are shifted by one. A key not in ItemKeys gives IndexOf
       // -1, which shows as "(none)".
-      keyBox.SelectedIndex = System.Array.IndexOf(Settings.ItemKeys, entry.Key) + 1;  // 0 = none
+      keyBox.SelectedIndex = Array.IndexOf(Settings.ItemKeys, entry.Key) + 1;  // 0 = none
       keyBox.Visible = true;
       keyBox.BringToFront();
       keyBox.Focus();
@@ -313,7 +313,7 @@ namespace TCPowerToys {
       int index = item.Index;
       list.Items.Remove(item);
       // Selects the item that moved into the removed one's place, or the new last item.
-      if (list.Items.Count > 0) Select(list.Items[System.Math.Min(index, list.Items.Count - 1)]);
+      if (list.Items.Count > 0) Select(list.Items[Math.Min(index, list.Items.Count - 1)]);
       // Still needed when the list is now empty and Select was not called.
       UpdateButtons();
     }
@@ -335,7 +335,7 @@ namespace TCPowerToys {
       list.Columns[2].Width = width - list.Columns[0].Width - list.Columns[1].Width;
     }
 
-    static Button SideButton(FlowLayoutPanel panel, string text, System.Action click) {
+    static Button SideButton(FlowLayoutPanel panel, string text, Action click) {
       var button = new Button { Text = text, Width = 140, Height = 28 };
       button.Click += (_, _) => click();
       panel.Controls.Add(button);
@@ -402,7 +402,7 @@ namespace TCPowerToys {
 
       void Browse() {
         using var dlg = new FolderBrowserDialog { Description = "Folder to add to the menu" };
-        string current = System.Environment.ExpandEnvironmentVariables(path.Text.Trim());
+        string current = Environment.ExpandEnvironmentVariables(path.Text.Trim());
         if (Directory.Exists(current)) dlg.SelectedPath = current;
         if (dlg.ShowDialog(this) != DialogResult.OK) return;
         path.Text = dlg.SelectedPath;
@@ -421,7 +421,7 @@ namespace TCPowerToys {
         // An empty folder keeps the dialog open.
         if (path.Text.Trim().Length == 0) { path.Focus(); return; }
         if (name.Text.Trim().Length == 0)
-          name.Text = DefaultName(System.Environment.ExpandEnvironmentVariables(path.Text.Trim()));
+          name.Text = DefaultName(Environment.ExpandEnvironmentVariables(path.Text.Trim()));
         if (name.Text.IndexOfAny(new[] { '=', '|' }) >= 0 || name.Text.Trim().StartsWith("!") ||
             name.Text.Trim().StartsWith(";")) {
           MessageBox.Show(this, "The name can't contain = or | or start with ! or ;",

@@ -30,7 +30,7 @@ namespace TCPowerToys {
       foreach (var process in System.Diagnostics.Process.GetProcessesByName(me.ProcessName)) {
         using (process) {
           // Skips this process and copies that have no main window yet.
-          if (process.Id == me.Id || process.MainWindowHandle == System.IntPtr.Zero) continue;
+          if (process.Id == me.Id || process.MainWindowHandle == IntPtr.Zero) continue;
           // A minimized window is restored before being brought to the front.
           if (NativeMethods.IsIconic(process.MainWindowHandle))
             NativeMethods.ShowWindow(process.MainWindowHandle, NativeMethods.SW_RESTORE);
